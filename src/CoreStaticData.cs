@@ -16,6 +16,10 @@ public class CoreStaticData : MonoBehaviour {
 	public static int _chosen_level;
 	public static int _level; 				/* Highest level reached by the player */
 	public static int _stars;
+	/// <summary>
+	/// The player's id in the requests to the game's server.
+	/// </summary>
+	public static string _userName = "player";
 
 
 	/* GAME JSON */
