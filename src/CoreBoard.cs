@@ -248,6 +248,7 @@ public class CoreBoard : MonoBehaviour
 
         // Stops the timer in Update, so final_time counts play time only up to the win.
         gamePaused = true;
+        gm.winOK = true;
 
         // Paused time is not counted, because Update adds time only while gamePaused is false.
         int final_time = Mathf.RoundToInt(timer);

@@ -168,7 +168,14 @@ public class CoreMenuManager : MonoBehaviour
 			InstantiateOnOverlay();
 			ReorderBlockMaps();
 
-			if (CoreStaticData.gameHasStared)
+			msgManager.Initiate();
+			// Right after a win the avatar, built on the level won, walks to the new level.
+			if (CoreStaticData.just_won)
+			{
+				StartCoroutine(MoveToNextLevel());
+				CoreStaticData.just_won = false;
+			}
+			else if (CoreStaticData.gameHasStared)
 			{
 				StartCoroutine(MoveMapToLevel(CoreStaticData._level, 2, false));
 			}
@@ -534,12 +541,12 @@ public class CoreMenuManager : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Puts the player's avatar 50 units above the current level's button. Called while the level's
-	/// block is being built.
+	/// Puts the player's avatar 50 units above the current level's button, or the level won right
+	/// after a win. Called while that level's block is being built.
 	/// </summary>
 	void InstantiatePlayer()
 	{
-		int level = CoreStaticData._level;
+		int level = CoreStaticData.just_won ? CoreStaticData._level - 1 : CoreStaticData._level;
 		int block_id = Mathf.FloorToInt((level - 1) / 15f);
 		int relative_level = level - (15 * block_id);
 

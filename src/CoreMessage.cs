@@ -238,7 +238,7 @@ public class CoreMessage : MonoBehaviour {
 			// key.
 			if (json_msg[i]["sent"] != null && json_msg[i]["sent"] == "no")
 			{
-				StartCoroutine(SendToServer(json_msg[i]["msg"]));
+				StartCoroutine(SendToServer(json_msg[i]["msg"], i));
 			}
 		}
 	}
@@ -301,27 +301,36 @@ public class CoreMessage : MonoBehaviour {
 		StartCoroutine(SendToServer(msg_to_be_sent));
 	}
 
-	private IEnumerator SendToServer(string msg)
+	/// <summary>
+	/// Sends a new message, or retries the unsent entry at index.
+	/// </summary>
+	private IEnumerator SendToServer(string msg, int index = -1)
 	{
 		JSONNode json_msg = JSON.Parse(CoreStaticData.init_json_msg);
 		if (PlayerPrefs.HasKey("msg"))
 		{
 			json_msg = JSON.Parse(PlayerPrefs.GetString("msg"));
 		}
-		// Stored as unsent before the request, so a message lost on failure or quit is retried by
-		// SendRemainingMsg on the next start.
-		json_msg[-1]["from"] = "user";
-		json_msg[json_msg.Count-1]["msg"] = msg;
-		json_msg[json_msg.Count-1]["sent"] = "no";
-		PlayerPrefs.SetString("msg", json_msg.ToString());
+		// A new message is stored as unsent before the request, so a message lost on failure or
+		// quit is retried by SendRemainingMsg on the next start.
+		if (index < 0)
+		{
+			json_msg[-1]["from"] = "user";
+			index = json_msg.Count - 1;
+			json_msg[index]["msg"] = msg;
+			json_msg[index]["sent"] = "no";
+			PlayerPrefs.SetString("msg", json_msg.ToString());
+		}
 
-		string url = CoreConst.API_SERVER + "sendmessage/";
+		string url = CoreConst.API_SERVER + "sendmessage/" + CoreConst.APP_ID + "/" + CoreStaticData._userName + "/" + WWW.EscapeURL(msg);
 		WWW www = new WWW(url);
 		yield return www;
 		if (string.IsNullOrEmpty(www.error))
 		{
-			// Marks the last entry as sent, using the copy loaded at the start of this coroutine.
-			json_msg[json_msg.Count-1]["sent"] = "yes";
+			// Marks its own entry as sent, in the thread as saved now, which other sends may have
+			// changed meanwhile.
+			json_msg = JSON.Parse(PlayerPrefs.GetString("msg"));
+			json_msg[index]["sent"] = "yes";
 			PlayerPrefs.SetString("msg", json_msg.ToString());
 		}
 		yield break;

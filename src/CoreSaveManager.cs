@@ -59,6 +59,7 @@ public class CoreSaveManager : MonoBehaviour {
 				PlayerPrefs.SetString("star_bugfix", "1");
 			}
 		}
+		CoreStaticData._stars = json_coresave["stars"].AsInt;
 
 		JSONNode json_base = JSON.Parse(init_coresave);
 		if (json_coresave["bonus"] == null)
