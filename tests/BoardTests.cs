@@ -52,7 +52,7 @@ public class BoardTests : GameTest
         Wait(2.5f);
         Assert.Equal("1000", TextOf("winScore"));
         Assert.Equal(2, Count("bigShinyStar(Clone)"));
-        Assert.True(Find("winStar1").transform.Cast<Transform>().Any(t => t.name == "particlePrefab(Clone)"));
+        Assert.Contains(Find("winStar1").transform.Cast<Transform>(), t => t.name == "particlePrefab(Clone)");
 
         Run("send BubbleManager MakeBubble \"Well done\" true");
         Assert.False(Active("bubbles"));
