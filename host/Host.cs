@@ -78,7 +78,8 @@ public static class Host
             return true;
         }
         List<string> after = Snapshot();
-        foreach (string gone in Without(before, after)) Out.WriteLine("- " + gone);
+        // After a scene load only the new scene is listed, not all that the old one held.
+        if (after[0] == before[0]) foreach (string gone in Without(before, after)) Out.WriteLine("- " + gone);
         foreach (string added in Without(after, before)) Out.WriteLine("+ " + added);
         return true;
     }

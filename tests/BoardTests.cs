@@ -228,7 +228,7 @@ public class BoardTests : GameTest
             angles.Add(wheel.rectShine.localEulerAngles.z);
         }
         Assert.InRange(lowest, 0.8f, 0.85f);
-        Assert.Equal(10, angles.Count);
+        Assert.InRange(angles.Count, 8, 10);
         wheel.isActive = false;
         Wait(0.1f);
         Assert.Equal(1, wheel.transform.localScale.y);

@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine's UI (UnityEngine.UI, UnityEngine.Events): images, texts, buttons
 // and input fields that hold their state without drawing it.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 
