@@ -38,6 +38,7 @@ namespace UnityEngine
         internal static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         internal static readonly List<Object> toDestroy = new List<Object>();
         static readonly List<Coroutine> coroutines = new List<Coroutine>();
+        static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
         static bool loading;
 
         /// <summary>The live objects of the scene and those kept across scenes, not prefabs.</summary>
@@ -107,7 +108,11 @@ namespace UnityEngine
 
         static void Call(MonoBehaviour b, string method)
         {
-            MethodInfo m = b.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes);
+            (Type, string) key = (b.GetType(), method);
+            if (!messages.TryGetValue(key, out MethodInfo m))
+            {
+                messages[key] = m = key.Item1.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes);
+            }
             if (m == null) return;
             try { m.Invoke(b, null); }
             catch (TargetInvocationException e) { Report(e.InnerException.ToString()); }
@@ -188,7 +193,14 @@ namespace UnityEngine
             Object[] pending = toDestroy.ToArray();
             toDestroy.Clear();
             foreach (Object o in pending) DestroyNow(o);
-            if (pending.Length > 0) objects.RemoveAll(o => o.destroyed);
+            if (pending.Length > 0) Sweep();
+        }
+
+        /// <summary>Drops destroyed objects and scripts from the lists the frames walk.</summary>
+        static void Sweep()
+        {
+            objects.RemoveAll(o => o.destroyed);
+            behaviours.RemoveAll(b => b.destroyed);
         }
 
         static void DestroyNow(Object o)
@@ -204,7 +216,6 @@ namespace UnityEngine
                 c.gameObject.components.Remove(c);
                 c.destroyed = true;
             }
-            behaviours.RemoveAll(b => b.destroyed);
         }
 
         static void MarkDestroyed(GameObject go)
@@ -220,7 +231,7 @@ namespace UnityEngine
             string name = SceneManager.pending;
             SceneManager.pending = null;
             foreach (GameObject go in objects.Where(o => o.transform.parent is null && !o.keptOnLoad).ToArray()) DestroyNow(go);
-            objects.RemoveAll(o => o.destroyed);
+            Sweep();
             SceneManager.activeScene = name;
             loading = true;
             try { SceneManager.scenes[name](); }
