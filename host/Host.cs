@@ -209,7 +209,7 @@ public static class Host
     static List<string> Snapshot()
     {
         List<string> lines = new List<string> { "scene " + SceneManager.activeScene };
-        lines.AddRange(All(true).Where(g => !PathOf(g).Contains("particle")).Select(PathOf));
+        lines.AddRange(All(true).Select(PathOf).Where(path => !path.Contains("particle")));
         lines.AddRange(Records());
         return lines;
     }
