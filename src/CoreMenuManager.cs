@@ -157,6 +157,12 @@ public class CoreMenuManager : MonoBehaviour
 		else
 		{
 			chosen_level = CoreStaticData._level;
+			// A win on a level already done gains no level: the usual return path, no walk.
+			if (CoreStaticData.previousLevelWasAlreadyDone)
+			{
+				CoreStaticData.just_won = false;
+				CoreStaticData.previousLevelWasAlreadyDone = false;
+			}
 			BuildPreLevel();
 
 			if (CoreMusicManager.instance != null)

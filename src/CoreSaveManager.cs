@@ -315,6 +315,10 @@ public class CoreSaveManager : MonoBehaviour {
 		if (level + 1 > CoreStaticData._level)
 		{
 			CoreStaticData._level = level + 1;
+			if (CoreStaticData._level > CoreStaticData._totalLevel)
+			{
+				CoreStaticData._level = CoreStaticData._totalLevel;
+			}
 
 			JSONNode json_coresave = JSON.Parse(CoreSaveManager.init_coresave);
 			if (PlayerPrefs.HasKey("coresave"))

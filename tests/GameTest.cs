@@ -23,6 +23,7 @@ public abstract class GameTest : IDisposable
         PlayerPrefs.UseFile(null);
         CoreStaticData.gameHasStared = false;
         CoreStaticData.just_won = false;
+        CoreStaticData.previousLevelWasAlreadyDone = false;
         Firebase.Analytics.FirebaseAnalytics.logged.Clear();
         GoogleAnalyticsV4.logged.Clear();
         AdManager.requested.Clear();

@@ -155,4 +155,27 @@ public class RulesTests : GameTest
         words.DictionaryAppear();
         Assert.Equal("Hidden words 0/2", Find("Hidden").GetComponent<Text>().text);
     }
+
+    [Fact]
+    public void AWinOnALevelAlreadyDoneBringsNoWalk()
+    {
+        PlayerPrefs.SetString("coresave", "{\"level\":\"4\",\"stars\":\"0\",\"bonus\":[]}");
+        PlayerPrefs.SetString("corehistory", "{\"1\":[3,900,\"0\"]}");
+        ToMap();
+        Run("click 1", "wait 1.5", "click playBtn", "wait 1", "send canvas Win 800 3", "wait 3", "click continueBtn", "wait 1.5", "click pauseBtn", "wait 1", "click menuBtn", "wait 4");
+        Assert.False(Active("prePlayContainer"));
+        Assert.False(CoreStaticData.just_won || CoreStaticData.previousLevelWasAlreadyDone);
+        Assert.InRange(Position(Find("PlayerPrefab(Clone)")).y - Position(LevelButton(5)).y, 50, 70);
+    }
+
+    [Fact]
+    public void WinningTheLastLevelKeepsTheLevelAtTheTotal()
+    {
+        PlayerPrefs.SetString("coresave", "{\"level\":\"29\",\"stars\":\"0\",\"bonus\":[]}");
+        Launch();
+        Run("send canvas Win 900 3", "wait 3", "click continueBtn", "wait 1.5", "click pauseBtn", "wait 1", "click menuBtn", "wait 4");
+        Assert.Equal(30, CoreStaticData._level);
+        Assert.Equal(30, Saved("coresave")["level"].AsInt);
+        Assert.Equal("Level 30", TextOf("LevelTitle"));
+    }
 }
