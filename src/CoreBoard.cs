@@ -777,10 +777,7 @@ public class CoreBoard : MonoBehaviour
 
         CoreStaticData.just_won = true;
 
-        if (levelAlreadyDone)
-        {
-            CoreStaticData.previousLevelWasAlreadyDone = true;
-        }
+        CoreStaticData.previousLevelWasAlreadyDone = levelAlreadyDone;
 
         StartCoroutine(CloseWinContainer(true));
     }

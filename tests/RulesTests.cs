@@ -169,6 +169,22 @@ public class RulesTests : GameTest
     }
 
     [Fact]
+    public void ANewLevelWonAfterAContinuedReplayBringsTheWalk()
+    {
+        PlayerPrefs.SetString("coresave", "{\"level\":\"4\",\"stars\":\"0\",\"bonus\":[]}");
+        PlayerPrefs.SetString("corehistory", "{\"4\":[3,900,\"0\"]}");
+        ToMap();
+        Run("click 4", "wait 1.5", "click playBtn", "wait 1", "send canvas Win 800 3", "wait 3", "click continueBtn", "wait 2");
+        Run("send canvas Win 850 3", "wait 3", "click continueBtn", "wait 2", "click pauseBtn", "wait 1", "click menuBtn");
+        Engine.Frame();
+        Assert.InRange(Position(Find("PlayerPrefab(Clone)")).y - Position(LevelButton(5)).y, 50, 70);
+        Wait(4);
+        Assert.InRange(Position(Find("PlayerPrefab(Clone)")).y - Position(LevelButton(6)).y, 50, 70);
+        Assert.True(Active("prePlayContainer"));
+        Assert.Equal("Level 6", TextOf("LevelTitle"));
+    }
+
+    [Fact]
     public void WinningTheLastLevelKeepsTheLevelAtTheTotal()
     {
         PlayerPrefs.SetString("coresave", "{\"level\":\"29\",\"stars\":\"0\",\"bonus\":[]}");
