@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -31,11 +32,16 @@ public class BubbleManager : MonoBehaviour
 
     Vector2 originScale = Vector2.zero;
 
+    // The fade-outs that HideBubble started, stopped by a new bubble made before they end.
+    List<Coroutine> hiding = new List<Coroutine>();
+
     //handles creation of the dialog bubbles
     public void MakeBubble(string Text, bool tempBool)
     {
         // No bubble is shown once the level is won.
         if (gm.winOK) return;
+        foreach (Coroutine hide in hiding) StopCoroutine(hide);
+        hiding.Clear();
         AnimFoundDialog = true;
         touchActive = tempBool;
 
@@ -57,7 +63,7 @@ public class BubbleManager : MonoBehaviour
                 transform.GetChild(a).GetComponentInChildren<Text>().text = Text;
                 StartCoroutine(BigBubbleAppear(transform.GetChild(a).gameObject, 0.05f * a));
                 StartCoroutine(BigBubbleMove(transform.GetChild(a).gameObject, 0.05f * a));
-                if (touchActive)
+                if (touchActive && !touchActiveAnimated)
                 {
                     StartCoroutine(TouchAnimation(transform.GetChild(a).GetChild(1).GetComponent<Text>()));
                     // Flag stops ChangeText from starting a second prompt loop while this one
@@ -372,10 +378,10 @@ public class BubbleManager : MonoBehaviour
         // Stops before last: the big bubble gets its own, longer fade.
         for (int a = 0; a < last; a++)
         {
-            StartCoroutine(SmallBubbleDisappear(transform.GetChild(a).gameObject, Wait));
+            hiding.Add(StartCoroutine(SmallBubbleDisappear(transform.GetChild(a).gameObject, Wait)));
         }
 
-        StartCoroutine(BigBubbleDisappear(transform.GetChild(last).gameObject, Wait));
+        hiding.Add(StartCoroutine(BigBubbleDisappear(transform.GetChild(last).gameObject, Wait)));
         thereIsBubble = false;
     }
 
@@ -426,6 +432,8 @@ public class BubbleManager : MonoBehaviour
         transform.parent.gameObject.SetActive(false);
         //original bubble has been hidden and can be interacted with again
         AnimFoundDialog = false;
+        // Hiding stopped the touch prompt loop too, so a later bubble or ChangeText can start it.
+        touchActiveAnimated = false;
     }
 
     // sets the position of the various bubbles, pretty self explanatory

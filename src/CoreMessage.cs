@@ -67,6 +67,9 @@ public class CoreMessage : MonoBehaviour {
 				int data_count = data.Count;
 				if (data_count > 0)
 				{
+					// Merged into the thread as saved now, which a send may have changed during the
+					// request.
+					json_msg = JSON.Parse(PlayerPrefs.GetString("msg", CoreStaticData.init_json_msg));
 					notification.SetActive(true);
 					PlayerPrefs.SetInt("notification", 1);
 					for (int i = 0; i < data_count; i++)

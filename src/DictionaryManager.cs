@@ -96,6 +96,11 @@ public class DictionaryManager : MonoBehaviour
     /// <param name="wordsJSON"></param>
     public void DictionarySet(List<string> wordsJSON)
     {
+        // Another level's list starts afresh: its words gone, none found and none loaded yet.
+        if (hiddenWord != null) foreach (GameObject word in hiddenWord) Destroy(word);
+        otherWordsDone.Clear();
+        hiddenWordsFound = 0;
+        hiddenWordsLoaded = false;
         wordsList = new string[wordsJSON.Count];
         for (int a = 0; a < wordsList.Length; a++)
         {

@@ -14,6 +14,7 @@ public class ParticleEmitterCustom : MonoBehaviour {
 	private int index;
 	private float screenHeight;
 	private List<GameObject> preparedParticles = new List<GameObject>();
+	private List<Coroutine> preparedMotions = new List<Coroutine>();
 
 	private void Awake()
 	{
@@ -45,6 +46,8 @@ public class ParticleEmitterCustom : MonoBehaviour {
 	/// </summary>
 	public void ActivatePreparedParticles(int type)
 	{
+		foreach (Coroutine motion in preparedMotions) StopCoroutine(motion);
+		preparedMotions.Clear();
 		int prepared_count = preparedParticles.Count;
 		for (int i = 0; i < prepared_count; i++)
 		{
@@ -122,7 +125,7 @@ public class ParticleEmitterCustom : MonoBehaviour {
 		else
 		{
 			preparedParticle.SetActive(true);
-			StartCoroutine(ParticleCoroutine(preparedParticle, lifetime, speed, scale, gap, decalage, isShrinking, isGrowing, isSlowingDown, gravity, vanish));
+			preparedMotions.Add(StartCoroutine(ParticleCoroutine(preparedParticle, lifetime, speed, scale, gap, decalage, isShrinking, isGrowing, isSlowingDown, gravity, vanish)));
 		}
 	}
 
@@ -194,9 +197,15 @@ public class ParticleEmitterCustom : MonoBehaviour {
 			}
 			yield return null;
 		}
-		// Only deactivated, not destroyed, so prepared particles can be reused; unprepared ones
-		// stay in the hierarchy.
-		particle.SetActive(false);
+		// Prepared particles are only deactivated, so they can be reused; the others are destroyed.
+		if (preparedParticles.Contains(particle))
+		{
+			particle.SetActive(false);
+		}
+		else
+		{
+			Destroy(particle);
+		}
 		yield break;
 	}
 }

@@ -18,6 +18,7 @@ public class ParticleUI : MonoBehaviour {
     int deadCount;
     List<GameObject> allParticles = new List<GameObject>();  //List for pooling
     List<GameObject> particlesDead = new List<GameObject>(); //List for dead particles
+    Dictionary<GameObject, Coroutine> motions = new Dictionary<GameObject, Coroutine>(); //Motion of each pooled particle
 
     //Awake is used to initialize any variables or game state before the game starts
     void Awake() {
@@ -85,6 +86,9 @@ public class ParticleUI : MonoBehaviour {
         // starts again from an empty screen.
         deadCount = allParticles.Count;
         particlesDead.Clear();
+        // Motions still running from the last start are stopped, or they would hand their
+        // particles back to the dead list a second time.
+        foreach (Coroutine motion in motions.Values) StopCoroutine(motion);
         //Put every particle in the dead list
         for (int i = 0; i < deadCount; i++) {
             allParticles[i].SetActive(false);
@@ -118,7 +122,7 @@ public class ParticleUI : MonoBehaviour {
                     //Reactivate it
                     particle.SetActive(true);
                     //Start particle behavior
-                    StartCoroutine(ParticleCoroutine(particle, lifetime, Random.Range(120f, 150f), Random.Range(20f, 60f), 90f, white, new Vector2(0, decalageMax), true, false, false, false, false));
+                    motions[particle] = StartCoroutine(ParticleCoroutine(particle, lifetime, Random.Range(120f, 150f), Random.Range(20f, 60f), 90f, white, new Vector2(0, decalageMax), true, false, false, false, false));
                 }
                 // Any leftover time is dropped after spawning instead of carried over.
                 t = 0.0f;

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Facebook;
 using SimpleJSON;
@@ -149,6 +150,13 @@ public class BoardTests : GameTest
         Run("click pauseBtn", "wait 1", "click menuBtn", "wait 3", "click 1", "wait 1.5", "click playBtn", "wait 1", "send DictionaryManager DictionarySet CAT,DOG,EMU", "send DictionaryManager DictionaryAppear");
         Assert.Equal("Hidden words 1/3", Find("Hidden").GetComponent<Text>().text);
         Assert.Equal("DOG", Find("WordList").transform.GetChild(1).GetComponentInChildren<Text>().text);
+
+        // The same list set again for another level.
+        CoreStaticData._chosen_level = 2;
+        Run("send DictionaryManager DictionarySet DOG,FOX", "send DictionaryManager DictionaryAppear");
+        Assert.Equal("Hidden words 0/2", Find("Hidden").GetComponent<Text>().text);
+        Assert.Equal(new[] { "???", "???" }, Everything().Where(g => g.name == "word").Select(g => g.GetComponent<Text>().text));
+        Assert.Equal(new[] { true, false }, Script<DictionaryManager>().WordSearch("DOG"));
     }
 
     [Fact]
@@ -178,6 +186,23 @@ public class BoardTests : GameTest
         Wait(0.5f);
         Assert.False(Active("bubbles"));
         Assert.False(bubble.AnimFoundDialog);
+
+        // A bubble hidden with its prompt blinking, and the next one asking for the prompt again.
+        bubble.MakeBubble("Find more", true);
+        Wait(1.5f);
+        bubble.HideBubble();
+        Wait(0.5f);
+        bubble.MakeBubble("Again", false);
+        bubble.TouchTextOff();
+        bubble.ChangeText("Changed", 0, true);
+        Wait(1.2f);
+        Assert.Equal("TOUCH TO CONTINUE", Find("touch").GetComponent<Text>().text);
+        // A bubble made while the last one waits to hide stays.
+        bubble.HideBubble(1);
+        Wait(0.5f);
+        bubble.MakeBubble("Third", false);
+        Wait(1.5f);
+        Assert.True(Active("bubbles"));
     }
 
     [Fact]
@@ -197,8 +222,33 @@ public class BoardTests : GameTest
         Assert.Equal(8, Count("particle(Clone)"));
         Wait(1.1f);
         Assert.Equal(0, Count("particle(Clone)"));
+        Assert.Equal(5, Everything().Count(g => g.name == "particle(Clone)"));
         custom.ActivatePreparedParticles(1);
         Assert.Equal(5, Count("particle(Clone)"));
+
+        // Stopped and started again while its particles move, the constant emitter starts each one
+        // again only when its lifetime is over: at most twice in two seconds.
+        ParticleUI constant = Object.Instantiate(Board.particlePrefab, Board.transform).GetComponent<ParticleUI>();
+        constant.PrepareConstantEmitter(10, 1);
+        Board.StartCoroutine(constant.ConstantEmitter(30, 1));
+        Wait(0.5f);
+        constant.isActive = false;
+        Engine.Frame();
+        Board.StartCoroutine(constant.ConstantEmitter(30, 1));
+        Wait(1);
+        Dictionary<Transform, float> travelled = new Dictionary<Transform, float>();
+        int starts = 0;
+        for (int i = 0; i < 60; i++)
+        {
+            Engine.Frame();
+            foreach (Transform particle in constant.transform)
+            {
+                float x = particle.GetChild(0).GetComponent<RectTransform>().anchoredPosition.x;
+                if (travelled.TryGetValue(particle, out float before) && x < before) starts++;
+                travelled[particle] = x;
+            }
+        }
+        Assert.InRange(starts, 1, 20);
 
         Run("click pauseBtn", "wait 1", "click menuBtn", "wait 3");
         Assert.Equal(60, Find("particlePrefab(Clone)").transform.childCount);

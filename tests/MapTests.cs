@@ -219,6 +219,17 @@ public class MapTests : GameTest
         Assert.Equal("yes", saved[0]["sent"].Value);
         Assert.Equal(1, saved[1]["mid"].AsInt);
         Assert.Equal("yes", saved[2]["sent"].Value);
+
+        // A message sent while a fetch that brings a new one is on its way.
+        server.Hold("player", "Level pack out");
+        Run("type InputMsg one more");
+        Script<CoreMessage>().Initiate();
+        Wait(0.5f);
+        Run("click msgSendBtn", "wait 0.5");
+        saved = JSON.Parse(PlayerPrefs.GetString("msg"));
+        Assert.Equal(new[] { "one more", "Level pack out" }, new[] { saved[3]["msg"].Value, saved[4]["msg"].Value });
+        Assert.Equal("yes", saved[3]["sent"].Value);
+        Assert.Equal("", saved[4]["sent"].Value);
         Run("click msgCloseBtn", "wait 1");
         Assert.False(Active("MsgContainer"));
     }

@@ -140,5 +140,7 @@ namespace UnityEngine
             }
             return Engine.StartCoroutine(this, routine);
         }
+
+        public void StopCoroutine(Coroutine routine) => routine.done = true;
     }
 }
