@@ -258,6 +258,19 @@ public class MapTests : GameTest
     }
 
     [Fact]
+    public void AWinOnTheLastLevelOfABlockWalksIntoTheNextBlock()
+    {
+        Save(14);
+        Launch();
+        Run("send canvas Win 500 3", "wait 3", "click continueBtn", "wait 1.5", "click pauseBtn", "wait 1", "click menuBtn", "wait 4");
+        GameObject first = LevelButton(16);
+        Assert.Same(first.transform.parent.parent, Avatar.transform.parent);
+        Assert.Equal(Position(first).x, Position(Avatar).x);
+        Assert.InRange(Position(Avatar).y - Position(first).y, 50, 70);
+        Assert.Equal("Level 16", TextOf("LevelTitle"));
+    }
+
+    [Fact]
     public void TapWhileDraggingIsIgnored()
     {
         ToMap();

@@ -34,15 +34,22 @@ namespace UnityEngine
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
 
+        /// <summary>
+        /// With worldPositionStays the object keeps its place on screen, positions adding up along
+        /// the parents (scale and rotation are left out).
+        /// </summary>
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
             if (ReferenceEquals(newParent, parentTransform)) return;
+            if (worldPositionStays) position2 += Origin(parentTransform) - Origin(newParent);
             parentTransform?.children.Remove(this);
             parentTransform = newParent;
             newParent?.children.Add(this);
             if (gameObject.activeInHierarchy) Engine.Activated(gameObject);
             else Engine.StopInactiveCoroutines();
         }
+
+        static Vector2 Origin(Transform t) => t is null ? Vector2.zero : Origin(t.parentTransform) + t.position2;
 
         public int GetSiblingIndex() => parentTransform is null ? 0 : parentTransform.children.IndexOf(this);
 
