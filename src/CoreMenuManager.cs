@@ -148,8 +148,8 @@ public class CoreMenuManager : MonoBehaviour
 	{
 		// The first entry shows the loading bar and goes straight on to the board. Coming back
 		// from the board rebuilds the map and scrolls to the current level.
-		LaunchGameContainer.SetActive(!CoreStaticData.gameHasStared);
-		if (!CoreStaticData.gameHasStared)
+		LaunchGameContainer.SetActive(!CoreStaticData.gameHasStarted);
+		if (!CoreStaticData.gameHasStarted)
 		{
 			Screen.sleepTimeout = SleepTimeout.NeverSleep;
 			StartCoroutine(CheckSaveGamesFromServer());
@@ -181,14 +181,14 @@ public class CoreMenuManager : MonoBehaviour
 				StartCoroutine(MoveToNextLevel());
 				CoreStaticData.just_won = false;
 			}
-			else if (CoreStaticData.gameHasStared)
+			else if (CoreStaticData.gameHasStarted)
 			{
 				StartCoroutine(MoveMapToLevel(CoreStaticData._level, 2, false));
 			}
 		}
 		// Set only after the branch above, so every later load of this scene takes the return
 		// path.
-		CoreStaticData.gameHasStared = true;
+		CoreStaticData.gameHasStarted = true;
 
 		Firebase.Analytics.FirebaseAnalytics.LogEvent(Firebase.Analytics.FirebaseAnalytics.EventLogin);
 

@@ -3,7 +3,7 @@ using UnityEngine;
 using Firebase.Analytics;
 
 public class CoreStaticData : MonoBehaviour {
-	public static bool gameHasStared = false;
+	public static bool gameHasStarted = false;
 
 
 	public static bool just_won = false;

@@ -21,7 +21,7 @@ public abstract class GameTest : IDisposable
     {
         Engine.Reset();
         PlayerPrefs.UseFile(null);
-        CoreStaticData.gameHasStared = false;
+        CoreStaticData.gameHasStarted = false;
         CoreStaticData.just_won = false;
         CoreStaticData.previousLevelWasAlreadyDone = false;
         Firebase.Analytics.FirebaseAnalytics.logged.Clear();
