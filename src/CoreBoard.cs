@@ -104,7 +104,7 @@ public class CoreBoard : MonoBehaviour
         winScore.gameObject.SetActive(false);
         winPreviousScore.gameObject.SetActive(false);
 
-        screenRatio = (float)Screen.width / (float)Screen.height;
+        screenRatio = (float)Screen.width / Screen.height;
         screenHeight = 800 / screenRatio;
 
         // Pads the level to three digits so analytics names sort in order: 7 gives "007", 42 gives
@@ -671,7 +671,6 @@ public class CoreBoard : MonoBehaviour
     void FireWorks()
     {
         GameObject particles = Instantiate(particlePrefab, Vector3.zero, Quaternion.identity, transform);
-        RectTransform rect = particles.GetComponent<RectTransform>();
         StartCoroutine(particles.GetComponent<ParticleUI>().BurstEmitter(2, 30, 4f));
     }
 

@@ -135,9 +135,9 @@ public class CoreMenuManager : MonoBehaviour
 		mapsRect = mapsContainer.GetComponent<RectTransform>();
 		// UI height is worked out against an 800-unit-wide reference. Example: 1080x1920 gives
 		// ratio 0.5625, screenHeight ≈ 1422 and ratioScreenUI ≈ 1.35 pixels per UI unit.
-		screenRatio = (float)Screen.width / (float)Screen.height;
+		screenRatio = (float)Screen.width / Screen.height;
 		screenHeight = 800 / screenRatio;
-		ratioScreenUI = (float)Screen.height / screenHeight;
+		ratioScreenUI = Screen.height / screenHeight;
 
 		prePlayContainer.SetActive(false);
 		dialogContainer.SetActive(false);
@@ -331,7 +331,6 @@ public class CoreMenuManager : MonoBehaviour
 	/// </summary>
 	IEnumerator CheckSaveGamesFromServer()
 	{
-		float t = 0;
 		float T = 0;
 		RectTransform rectProgress = progressBar.GetComponent<RectTransform>();
 		float progressBarWidth = rectProgress.sizeDelta.x;
@@ -344,8 +343,6 @@ public class CoreMenuManager : MonoBehaviour
 		ReorderBlockMaps();
 		chosen_level = CoreStaticData._level;
 		BuildPreLevel();
-
-		T += t ;
 
 		T += Time.deltaTime;
 		float timeLeftToWait = 1.5f - T;
@@ -896,10 +893,6 @@ public class CoreMenuManager : MonoBehaviour
         {
 			return;
         }
-		Vector2 tgContainerSize = prePlayTargetContainer.GetComponent<RectTransform>().sizeDelta;
-		float tgSizeX = 90;
-		float maxContainerSizeX = tgContainerSize.x;
-
 		prePlayTargetContainer.GetComponentsInChildren<Text>()[0].text = "Size:";
 		int size = jsonGame[current_level]["tg"][0][1].AsInt;
 		// The stored size is a cell count and is shown as a square side. Example: 36 gives "6x6".

@@ -189,8 +189,7 @@ public class CoreMessage : MonoBehaviour {
 		for(int i = 0; i < length; i++)
 		{
 			GameObject prefab;
-			string type = (string) json_msg[i]["from"];
-			string message = (string) json_msg[i]["msg"];
+			string type = json_msg[i]["from"];
 			if (type == "user")
 			{
 				prefab = Instantiate(this.prefabMsgUser);
@@ -200,7 +199,7 @@ public class CoreMessage : MonoBehaviour {
 				prefab = Instantiate(this.prefabMsgLoop);
 			}
 			prefab.transform.SetParent(ListOfMsg.transform, false);
-			prefab.GetComponentsInChildren<Text>()[0].text = (string)json_msg[i]["msg"];
+			prefab.GetComponentsInChildren<Text>()[0].text = json_msg[i]["msg"];
 
 			float height_message = prefab.GetComponentsInChildren<Text>()[0].preferredHeight;
 			float width_message = prefab.GetComponentsInChildren<Text>()[0].preferredWidth;

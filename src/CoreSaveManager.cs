@@ -7,15 +7,11 @@ public class CoreSaveManager : MonoBehaviour {
 
 	public static void Load()
 	{
-		bool isFirstTime = true;
-		bool isUserAlreadyAsked = false;
-
 		JSONNode json_coresave = JSON.Parse(init_coresave);
 		if (PlayerPrefs.HasKey("coresave"))
 		{
 			// A saved game exists, so the defaults are used only on first run.
 			json_coresave = JSON.Parse(PlayerPrefs.GetString("coresave"));
-			isFirstTime = false;
 		}
 		else
 		{
@@ -283,13 +279,13 @@ public class CoreSaveManager : MonoBehaviour {
 
 		/* Secondly, update hints */
 		string next_level = (level + 1).ToString();
-		if (json_history[next_level.ToString()] != null)
+		if (json_history[next_level] != null)
 		{
 			// Loads the next level's hints, since it is usually the one played next; otherwise
 			// resets to a single zero.
-			if (json_history[next_level.ToString()].Count >= 3)
+			if (json_history[next_level].Count >= 3)
 			{
-				string[] the_hints_next_level = json_history[next_level.ToString()][2].Value.Split(',');
+				string[] the_hints_next_level = json_history[next_level][2].Value.Split(',');
 				int the_hints_next_level_count = the_hints_next_level.Length;
 				CoreStaticData.hints_already_used = new int[the_hints_next_level_count];
 				for (int i = 0; i < the_hints_next_level_count; i++)

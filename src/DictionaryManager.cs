@@ -191,7 +191,7 @@ public class DictionaryManager : MonoBehaviour
             {
                 // Reveals each saved word; hiddenWordsLoaded is still false so they are not queued
                 // for saving again.
-                bool[] b = WordSearch(wordsList[index]);
+                WordSearch(wordsList[index]);
             }
         }
 
@@ -213,9 +213,7 @@ public class DictionaryManager : MonoBehaviour
 
         bool[] answer = new bool[2];
 
-        //text color and valid mark color of the prefab
-        Color blue = hiddenWordPrefab.GetComponentInChildren<Text>().color;
-        // Colors are read from the prefab so revealed entries match its styling.
+        //valid mark color of the prefab, read from it so revealed entries match its styling
         Color red = hiddenWordPrefab.transform.GetChild(0).GetComponentInChildren<Image>().color;
 
         // The loop does not stop at the first match, so a word listed twice is checked at each

@@ -18,7 +18,7 @@ public class ParticleEmitterCustom : MonoBehaviour {
 
 	private void Awake()
 	{
-		float aspect = ((float)Screen.width) / ((float)Screen.height);
+		float aspect = (float)Screen.width / Screen.height;
 		// Height in an 800-wide reference space: a 16:9 landscape screen gives 800 / 1.777 = 450.
 		this.screenHeight = 800f / aspect;
 		// Remembered so every particle is placed at this emitter's own sibling index.

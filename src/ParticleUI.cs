@@ -22,7 +22,7 @@ public class ParticleUI : MonoBehaviour {
 
     //Awake is used to initialize any variables or game state before the game starts
     void Awake() {
-        float aspect = (float)Screen.width / (float)Screen.height;
+        float aspect = (float)Screen.width / Screen.height;
         // Height in the same units as a 800-wide screen, e.g. 16:9 gives 800 / 1.778 = 450.
         screenHeight = 800f / aspect;
     }
@@ -97,7 +97,7 @@ public class ParticleUI : MonoBehaviour {
         isActive = true;
         float t = 0.0f;
         // With particlePerSecond at zero the step is infinite and nothing spawns.
-        float step = 1.0f / (float)particlePerSecond;
+        float step = 1.0f / particlePerSecond;
         //While we are active and the particle effect has not been destroyed
         while (isActive && this != null) {
             t += Time.deltaTime;
