@@ -36,14 +36,14 @@ public class BubbleManager : MonoBehaviour
     List<Coroutine> hiding = new List<Coroutine>();
 
     //handles creation of the dialog bubbles
-    public void MakeBubble(string Text, bool tempBool)
+    public void MakeBubble(string text, bool touch)
     {
         // No bubble is shown once the level is won.
         if (gm.winOK) return;
         foreach (Coroutine hide in hiding) StopCoroutine(hide);
         hiding.Clear();
         AnimFoundDialog = true;
-        touchActive = tempBool;
+        touchActive = touch;
 
         thereIsBubble = true;
         gm.PlaySound(bubbleClip, 0.1f);
@@ -60,7 +60,7 @@ public class BubbleManager : MonoBehaviour
         {
             if (a == last)
             {
-                transform.GetChild(a).GetComponentInChildren<Text>().text = Text;
+                transform.GetChild(a).GetComponentInChildren<Text>().text = text;
                 StartCoroutine(BigBubbleAppear(transform.GetChild(a).gameObject, 0.05f * a));
                 StartCoroutine(BigBubbleMove(transform.GetChild(a).gameObject, 0.05f * a));
                 if (touchActive && !touchActiveAnimated)
@@ -158,9 +158,9 @@ public class BubbleManager : MonoBehaviour
         // Uses last from the most recent MakeBubble, so this must not be called before a bubble
         // was made.
         transform.GetChild(last).GetChild(1).GetComponent<Text>().text = string.Empty;
-        Color a = transform.GetChild(last).GetChild(1).GetComponent<Text>().color;
-        a.a = 0;
-        transform.GetChild(last).GetChild(1).GetComponent<Text>().color = a;
+        Color color = transform.GetChild(last).GetChild(1).GetComponent<Text>().color;
+        color.a = 0;
+        transform.GetChild(last).GetChild(1).GetComponent<Text>().color = color;
     }
 
     //handles the small bubbles appearing (every child except the last one)
@@ -174,7 +174,7 @@ public class BubbleManager : MonoBehaviour
         Color tempColor = bubbleChild.GetComponent<Image>().color;
         tempColor.a = 0.0f;
         bubbleChild.GetComponent<Image>().color = tempColor;
-        float indice;
+        float scale;
         while (t <= delay)
         {
             if (tempColor.a < 1)
@@ -192,8 +192,8 @@ public class BubbleManager : MonoBehaviour
 
             // Scale is 1 plus the shake curve; the end of the loop forces scale 1 in case the
             // curve does not end at 0.
-            indice = 1 + BubbleShake.Evaluate(t / delay);
-            bubbleChild.GetComponent<RectTransform>().localScale = new Vector2(indice, indice);
+            scale = 1 + BubbleShake.Evaluate(t / delay);
+            bubbleChild.GetComponent<RectTransform>().localScale = new Vector2(scale, scale);
             t += Time.deltaTime;
             yield return new WaitForEndOfFrame();
         }
@@ -201,8 +201,8 @@ public class BubbleManager : MonoBehaviour
         tempColor.a = 1;
         bubbleChild.GetComponent<Image>().color = tempColor;
 
-        indice = 1;
-        bubbleChild.GetComponent<RectTransform>().localScale = new Vector2(indice, indice);
+        scale = 1;
+        bubbleChild.GetComponent<RectTransform>().localScale = new Vector2(scale, scale);
 
     }
 
@@ -217,7 +217,7 @@ public class BubbleManager : MonoBehaviour
 
         float t = 0;
         float delay = 1.2f;
-        float indice;
+        float scale;
         while (t <= delay)
         {
             if (bigBubble.alpha < 1)
@@ -229,15 +229,15 @@ public class BubbleManager : MonoBehaviour
             {
                 bigBubble.alpha = 1;
             }
-            indice = 1 + BubbleShake.Evaluate(t / delay);
-            bubbleChild.GetComponent<RectTransform>().localScale = new Vector2(indice, indice);
+            scale = 1 + BubbleShake.Evaluate(t / delay);
+            bubbleChild.GetComponent<RectTransform>().localScale = new Vector2(scale, scale);
             t += Time.deltaTime;
             yield return new WaitForEndOfFrame();
         }
 
         bigBubble.alpha = 1;
-        indice = 1;
-        bubbleChild.GetComponent<RectTransform>().localScale = new Vector2(indice, indice);
+        scale = 1;
+        bubbleChild.GetComponent<RectTransform>().localScale = new Vector2(scale, scale);
     }
 
     //handles the idle movement effect of the small bubbles
@@ -246,7 +246,7 @@ public class BubbleManager : MonoBehaviour
         // The extra 0.01 s lets the appear coroutine, started with the same wait, run first.
         yield return new WaitForSeconds(Wait + 0.01f);
 
-        float indice = 0, indice2 = 0;
+        float curveY = 0, curveX = 0;
         // rand and rand2 are 0 or 1 since the int Range excludes the maximum.
         int rand = Random.Range(0, 2);
         int rand2 = Random.Range(0, 2);
@@ -267,13 +267,13 @@ public class BubbleManager : MonoBehaviour
             if (t >= delay) t = 0;
             if (t2 >= delay) t2 = 0;
 
-            indice = BubbleMoving.Evaluate(t / delay);
+            curveY = BubbleMoving.Evaluate(t / delay);
             // Offsets of up to 50 units around the position captured at start; the big bubble uses
             // 100.
-            tempPosition.y = originPosition.y + (indice * 50);
+            tempPosition.y = originPosition.y + (curveY * 50);
 
-            indice2 = BubbleMoving.Evaluate(t2 / delay);
-            tempPosition.x = originPosition.x + (indice2 * 50);
+            curveX = BubbleMoving.Evaluate(t2 / delay);
+            tempPosition.x = originPosition.x + (curveX * 50);
 
             bubbleChild.GetComponent<RectTransform>().anchoredPosition = tempPosition;
 
@@ -289,7 +289,7 @@ public class BubbleManager : MonoBehaviour
     {
         yield return new WaitForSeconds(Wait + 0.01f);
 
-        float indice = 0, indice2 = 0;
+        float curveY = 0, curveX = 0;
         int rand = Random.Range(0, 2);
         int rand2 = Random.Range(0, 2);
         float delay = Random.Range(5f, 8f);
@@ -304,11 +304,11 @@ public class BubbleManager : MonoBehaviour
             if (t >= delay) t = 0;
             if (t2 >= delay) t2 = 0;
 
-            indice = BubbleMoving.Evaluate(t / delay);
-            tempPosition.y = originPosition.y + (indice * 100);
+            curveY = BubbleMoving.Evaluate(t / delay);
+            tempPosition.y = originPosition.y + (curveY * 100);
 
-            indice2 = BubbleMoving.Evaluate(t2 / delay);
-            tempPosition.x = originPosition.x + (indice2 * 100);
+            curveX = BubbleMoving.Evaluate(t2 / delay);
+            tempPosition.x = originPosition.x + (curveX * 100);
 
             bubbleChild.GetComponent<RectTransform>().anchoredPosition = tempPosition;
 
@@ -319,9 +319,9 @@ public class BubbleManager : MonoBehaviour
         }
     }
 
-    public void ChangeText(string newText, float Wait, bool tempBool)
+    public void ChangeText(string newText, float Wait, bool touch)
     {
-        touchActive = tempBool;
+        touchActive = touch;
         // Starts the prompt only if no loop is already running, avoiding two loops fading the same
         // text.
         if (touchActive && !touchActiveAnimated)

@@ -369,9 +369,9 @@ public class CoreBoard : MonoBehaviour
             {
                 JSONNode friends = JSON.Parse(PlayerPrefs.GetString("json_friends"));
                 int numfriends = friends.Count;
-                List<string> k = new List<string>(CoreFBManager.Instance.FB_friends_levels.Keys);
+                List<string> ids = new List<string>(CoreFBManager.Instance.FB_friends_levels.Keys);
                 Dictionary<string, int> scores = new Dictionary<string,int>();
-                foreach (string id in k)
+                foreach (string id in ids)
                 {
                     int friendLevel = CoreFBManager.Instance.FB_friends_levels[id];
                     // Only friends already past this level are listed, since only they can have a
@@ -781,16 +781,16 @@ public class CoreBoard : MonoBehaviour
         StartCoroutine(CloseWinContainer(true));
     }
 
-    IEnumerator FadeSound(AudioSource AS)
+    IEnumerator FadeSound(AudioSource source)
     {
         float t = 0f;
         float total = 0.7f;
-        float init_volume = AS.volume;
+        float init_volume = source.volume;
 
         while (t < total)
         {
             t += Time.deltaTime;
-            AS.volume = (total - t) / total * init_volume;
+            source.volume = (total - t) / total * init_volume;
             yield return null;
         }
     }

@@ -936,9 +936,9 @@ public class CoreMenuManager : MonoBehaviour
 			FBConnectPrePlayBtn.GetComponentInChildren<Text>().text = "Invite";
 			if (PlayerPrefs.HasKey("json_friends") && CoreFBManager.Instance.FB_friends_levels.Count > 0)
 			{
-				JSONNode jsonFe = JSON.Parse(PlayerPrefs.GetString("json_friends"));
+				JSONNode jsonFriends = JSON.Parse(PlayerPrefs.GetString("json_friends"));
 
-				int fr = jsonFe.Count;
+				int friendsCount = jsonFriends.Count;
 				List<string> fb_ids = new List<string>(CoreFBManager.Instance.FB_friends_levels.Keys);
 				Dictionary<string, int> tempFbFriends = new Dictionary<string, int>();
 
@@ -949,15 +949,15 @@ public class CoreMenuManager : MonoBehaviour
 					// Element 1 of that entry is their score.
 					if (currentLevel > chosen_level)
 					{
-						for (int i = 0; i < fr; i++)
+						for (int i = 0; i < friendsCount; i++)
 						{
-							if (fb_id == jsonFe[i]["id"].Value)
+							if (fb_id == jsonFriends[i]["id"].Value)
 							{
-								if (jsonFe[i]["h"] != null)
+								if (jsonFriends[i]["h"] != null)
 								{
-									if (jsonFe[i]["h"][chosen_level.ToString()] != null)
+									if (jsonFriends[i]["h"][chosen_level.ToString()] != null)
 									{
-										tempFbFriends.Add(fb_id, jsonFe[i]["h"][chosen_level.ToString()][1].AsInt);
+										tempFbFriends.Add(fb_id, jsonFriends[i]["h"][chosen_level.ToString()][1].AsInt);
 									}
 								}
 								break;
@@ -975,18 +975,18 @@ public class CoreMenuManager : MonoBehaviour
 					{
 						string friend_id = friend.Key;
 						int friend_points = friend.Value;
-						GameObject friendPanelToToInstance = Instantiate(friendStatPrefab, Vector2.zero, Quaternion.identity, podiumFooter.transform);
-						RectTransform rectFriend = friendPanelToToInstance.GetComponent<RectTransform>();
+						GameObject friendPanel = Instantiate(friendStatPrefab, Vector2.zero, Quaternion.identity, podiumFooter.transform);
+						RectTransform rectFriend = friendPanel.GetComponent<RectTransform>();
 						rectFriend.anchoredPosition = new Vector2(initPos, 0);
 						if (CoreFBManager.Instance.FB_friends_pics.ContainsKey(friend_id))
 						{
-							friendPanelToToInstance.GetComponentInChildren<Image>().sprite = CoreFBManager.Instance.FB_friends_pics[friend_id];
+							friendPanel.GetComponentInChildren<Image>().sprite = CoreFBManager.Instance.FB_friends_pics[friend_id];
 						}
 						if (CoreFBManager.Instance.FB_friends_names.ContainsKey(friend_id))
 						{
-							friendPanelToToInstance.GetComponentsInChildren<Text>()[0].text = CoreFBManager.Instance.FB_friends_names[friend_id];
+							friendPanel.GetComponentsInChildren<Text>()[0].text = CoreFBManager.Instance.FB_friends_names[friend_id];
 						}
-						friendPanelToToInstance.GetComponentsInChildren<Text>()[1].text = friend_points.ToString();
+						friendPanel.GetComponentsInChildren<Text>()[1].text = friend_points.ToString();
 						initPos += rectFriend.sizeDelta.x;
 					}
 					podiumFooter.GetComponent<RectTransform>().sizeDelta = new Vector2(initPos, 100);

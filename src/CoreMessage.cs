@@ -143,10 +143,10 @@ public class CoreMessage : MonoBehaviour {
 		float t = 0f;
 		float dy = top - 20f;
 		float dx = left - 20f;
-		float targett = 0.3f;
+		float duration = 0.3f;
 		while (t < 1f)
 		{
-			t += Time.deltaTime / targett;
+			t += Time.deltaTime / duration;
 			rect.offsetMin = new Vector2(left - menu.MoveWithBounce.Evaluate(t) * dx, 290f);
 			rect.offsetMax = new Vector2(-20f, menu.MoveWithBounce.Evaluate(t) * dy - top);
 			// Keeps the list scrolled to the bottom when its content is taller than the visible
@@ -159,7 +159,7 @@ public class CoreMessage : MonoBehaviour {
 		}
 		// Holds movingAnimation for the full 0.7 s fade of the background, not just the 0.3 s
 		// slide.
-		yield return new WaitForSeconds(0.7f - targett);
+		yield return new WaitForSeconds(0.7f - duration);
 		menu.movingAnimation = false;
 		yield break;
 	}
@@ -363,17 +363,17 @@ public class CoreMessage : MonoBehaviour {
 		float t = 0f;
 		float dy = top - 20f;
 		float dx = left - 20f;
-		float targett = 0.3f;
+		float duration = 0.3f;
 		while (t < 1f)
 		{
-			t += Time.deltaTime / targett;
+			t += Time.deltaTime / duration;
 			// Plays the open curve backwards by evaluating at 1 - t.
 			rect.offsetMin = new Vector2(left - this.menu.MoveWithBounce.Evaluate(1f - t) * dx, 290f);
 			rect.offsetMax = new Vector2(-20f, this.menu.MoveWithBounce.Evaluate(1f - t) * dy - top);
 			yield return null;
 		}
 		this.MsgBody.SetActive(false);
-		yield return new WaitForSeconds(0.7f - targett);
+		yield return new WaitForSeconds(0.7f - duration);
 		this.menu.movingAnimation = false;
 		this.MsgContainer.SetActive(false);
 		this.menu.isOnMap = true;

@@ -39,13 +39,13 @@ public class CoreSaveManager : MonoBehaviour {
 		{
 			if (PlayerPrefs.HasKey("corehistory"))
 			{
-				for (int myl = 0; myl < CoreStaticData._level; myl++)
+				for (int level = 0; level < CoreStaticData._level; level++)
 				{
-					if(json_history[myl.ToString()] != null)
+					if(json_history[level.ToString()] != null)
 					{
 						// Each history entry is [stars, points, hints], so index 0 holds that
 						// level's stars.
-						new_stars += json_history[myl.ToString()][0].AsInt;
+						new_stars += json_history[level.ToString()][0].AsInt;
 					}
 				}
 			}
@@ -158,17 +158,17 @@ public class CoreSaveManager : MonoBehaviour {
 		if (Even)
 		{
 			int[] range = new int[] { Adjustment - 15, Adjustment + 1 };
-			int totalGreenSmiling = 0;
+			int totalStars = 0;
 			for (int j = range[0] + 1; j < range[1]; j++)
 			{
 				if(json_history[j.ToString()][0].AsInt > 0)
 				{
-					totalGreenSmiling += json_history[j.ToString()][0].AsInt;
+					totalStars += json_history[j.ToString()][0].AsInt;
 				}
 			}
 			// 45 stars is 3 stars on all 15 levels of the block, which moves the result one block
 			// further, as with 30 to 45.
-			if (totalGreenSmiling >= 45)
+			if (totalStars >= 45)
 			{
 				Adjustment = Adjustment + 15;
 			}

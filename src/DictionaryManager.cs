@@ -148,11 +148,11 @@ public class DictionaryManager : MonoBehaviour
         //isntantiate every word element as a child of the word list
         Vector2 tempPos;
         tempPos = new Vector2();
-        int fixer = 0;
+        int row = 0;
         for (int a = 0; a < hiddenWord.Length; a++)
         {
             //starts at the y origin, drops by one 'level' after every second element (margin is heightMargin)
-            tempPos.y = startY - fixer * heightMargin;
+            tempPos.y = startY - row * heightMargin;
             if (a % 2 == 0)
             {
                 tempPos.x = startX;
@@ -161,7 +161,7 @@ public class DictionaryManager : MonoBehaviour
             {
                 tempPos.x = startX + widthMargin;
                 // Row counter advances after each right-hand word, so pairs share a y.
-                fixer++;
+                row++;
             }
 
             hiddenWord[a] = Instantiate(hiddenWordPrefab, Vector2.zero, Quaternion.identity, WordList.transform);
@@ -214,7 +214,7 @@ public class DictionaryManager : MonoBehaviour
         bool[] answer = new bool[2];
 
         //valid mark color of the prefab, read from it so revealed entries match its styling
-        Color red = hiddenWordPrefab.transform.GetChild(0).GetComponentInChildren<Image>().color;
+        Color validColor = hiddenWordPrefab.transform.GetChild(0).GetComponentInChildren<Image>().color;
 
         // The loop does not stop at the first match, so a word listed twice is checked at each
         // position.
@@ -230,7 +230,7 @@ public class DictionaryManager : MonoBehaviour
                     hiddenWord[a].GetComponentInChildren<Text>().text = wordsList[a];
 
                     //fetches the valid mark image of the first child
-                    hiddenWord[a].transform.GetChild(0).GetComponentInChildren<Image>().color = red;
+                    hiddenWord[a].transform.GetChild(0).GetComponentInChildren<Image>().color = validColor;
                     hiddenWord[a].transform.GetChild(0).GetComponentInChildren<Image>().sprite = Valid;
 
                     //makes the entire element 100% opaque

@@ -66,9 +66,9 @@ public class ParticleEmitterCustom : MonoBehaviour {
 	private void SpawnParticle(int type, bool prepared = false, GameObject preparedParticle = null)
 	{
 		float speed = 0f;
-		// gap is the direction angle in degrees; unknown types keep 90 with speed and scale 0,
-		// giving an invisible particle.
-		float gap = 90f;
+		// The direction in degrees; unknown types keep 90 with speed and scale 0, giving an invisible
+		// particle.
+		float angle = 90f;
 		float scale = 0f;
 		Vector2 decalage = Vector2.zero;
 
@@ -81,7 +81,7 @@ public class ParticleEmitterCustom : MonoBehaviour {
 
 		if (type == 0)
 		{
-			gap = Random.Range(0f, 360f);
+			angle = Random.Range(0f, 360f);
 			speed = Random.Range(80f, 200f);
 			scale = Random.Range(20f, 60f);
 			isSlowingDown = true;
@@ -90,7 +90,7 @@ public class ParticleEmitterCustom : MonoBehaviour {
 		}
 		else if (type == 1)
 		{
-			gap = Random.Range(0f, 360f);
+			angle = Random.Range(0f, 360f);
 			speed = Random.Range(120f, 200f);
 			scale = Random.Range(40f, 120f);
 			lifetime = 1f;
@@ -102,7 +102,7 @@ public class ParticleEmitterCustom : MonoBehaviour {
 		{
 			speed = Random.Range(300f, 600f);
 			scale = Random.Range(20f, 60f);
-			gap = Random.Range(0f, 360f);
+			angle = Random.Range(0f, 360f);
 			isSlowingDown = true;
 			isShrinking = true;
 			gravity = true;
@@ -112,7 +112,7 @@ public class ParticleEmitterCustom : MonoBehaviour {
 			speed = Random.Range(300f, 400f);
 			scale = 30f;
 			lifetime = 3f;
-			gap = Random.Range(0f, 360f);	
+			angle = Random.Range(0f, 360f);	
 			isSlowingDown = true;
 			isShrinking = true;
 		}
@@ -120,12 +120,12 @@ public class ParticleEmitterCustom : MonoBehaviour {
 		if (!prepared)
 		{
 			GameObject particle = Instantiate(particlePrefab, Vector2.zero, Quaternion.identity, this.transform);
-			StartCoroutine(ParticleCoroutine(particle, lifetime, speed, scale, gap, decalage, isShrinking, isGrowing, isSlowingDown, gravity, vanish));
+			StartCoroutine(ParticleCoroutine(particle, lifetime, speed, scale, angle, decalage, isShrinking, isGrowing, isSlowingDown, gravity, vanish));
 		}
 		else
 		{
 			preparedParticle.SetActive(true);
-			preparedMotions.Add(StartCoroutine(ParticleCoroutine(preparedParticle, lifetime, speed, scale, gap, decalage, isShrinking, isGrowing, isSlowingDown, gravity, vanish)));
+			preparedMotions.Add(StartCoroutine(ParticleCoroutine(preparedParticle, lifetime, speed, scale, angle, decalage, isShrinking, isGrowing, isSlowingDown, gravity, vanish)));
 		}
 	}
 
